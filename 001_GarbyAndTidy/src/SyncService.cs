@@ -1,0 +1,72 @@
+using Android.App;
+using Android.Content;
+using AndroidX.Work;
+using Firebase.Messaging;
+using System.Net.Http;
+
+namespace GarbyAndTidy;
+
+[Service(Exported = false, Name = "com.garlelin.garbyandtidy.SyncService"),
+    IntentFilter(new string[] { "com.google.firebase.MESSAGING_EVENT" })]
+public class SyncService : FirebaseMessagingService
+{
+    // The sent flag is cleared before the upload so a crash mid-call leaves the token marked
+    // unsent for a later attempt.
+    public override async void OnNewToken(string token)
+    {
+        await StorageUtil.StoreTokenSentAsync(false);
+
+        var authDetails = await StorageUtil.GetCredentialsAsync();
+        var success = await AjaxUtil.UpdateMessagingToken(new HttpClient(new HttpClientHandler { UseCookies = true }), authDetails, token);
+
+        await StorageUtil.StoreTokenSentAsync(success);
+    }
+
+    public override void HandleIntent(Intent itt)
+    {
+        // Data messages with an "action" extra are turned into queued sync work before the base
+        // class handles the intent as usual.
+        if (itt.Action == "com.google.android.c2dm.intent.RECEIVE" 
+            && itt.Extras is not null)
+        {
+            var action = itt.GetStringExtra("action") ?? string.Empty;
+            if (action == "sync-all")
+            {
+                var wm = WorkManager.GetInstance(this);
+#pragma warning disable CA2252 // This API requires opting into preview features
+                // Both sync kinds share the unique name "sync" with Append, so jobs run one after
+                // another rather than overlapping or replacing each other.
+                wm.BeginUniqueWork("sync",
+                    ExistingWorkPolicy.Append,
+                    OneTimeWorkRequest.Builder.From<SyncAllWorker>()
+                    .SetConstraints(new Constraints.Builder()
+                        .SetRequiredNetworkType(NetworkType.Connected)
+                        .Build())
+                    .SetBackoffCriteria(BackoffPolicy.Exponential, TimeSpan.FromMilliseconds(100))
+                    .Build()).Enqueue();
+#pragma warning restore CA2252 // This API requires opting into preview features
+            }
+            else if (action == "sync-one")
+            {
+                // A missing id becomes an empty string, which is still queued.
+                var id = itt.GetStringExtra("id") ?? string.Empty;
+
+                var wm = WorkManager.GetInstance(this);
+#pragma warning disable CA2252 // This API requires opting into preview features
+                wm.BeginUniqueWork("sync",
+                    ExistingWorkPolicy.Append,
+                    OneTimeWorkRequest.Builder.From<SyncOneWorker>()
+                        .SetInputData(new Data.Builder()
+                            .PutString("id", id)
+                            .Build())
+                        .SetConstraints(new Constraints.Builder()
+                            .SetRequiredNetworkType(NetworkType.Connected)
+                            .Build())
+                        .SetBackoffCriteria(BackoffPolicy.Exponential, TimeSpan.FromMilliseconds(100))
+                        .Build()).Enqueue();
+#pragma warning restore CA2252 // This API requires opting into preview features
+            }
+        }
+        base.HandleIntent(itt);
+    }
+}
