@@ -53,7 +53,7 @@ namespace SyreVex.Models
             else if (dataType == MetadataTypes.DateTime || dataType == MetadataTypes.Date)
             {
                 if (Value.GetType().Equals(typeof(string)))
-                    Value = JsonConvert.DeserializeObject<DateTime>((string)Value, new JsonSerializerSettings() { DateTimeZoneHandling = DateTimeZoneHandling.Unspecified });
+                    Value = JsonConvert.DeserializeObject<DateTime>(JsonConvert.ToString((string)Value), new JsonSerializerSettings() { DateTimeZoneHandling = DateTimeZoneHandling.Unspecified });
                 return Value;
             }
 
