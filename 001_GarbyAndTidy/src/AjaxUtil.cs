@@ -15,7 +15,7 @@ namespace GarbyAndTidy
 {
     public static class AjaxUtil
     {
-        private const string URL = "https://app.streetcare.example/";
+        private static string URL => Environment.GetEnvironmentVariable("GARBYANDTIDY_API_URL") ?? "https://app.streetcare.example/";
         public static bool IsConnectionError;
 
         public static async Task<string> PostTicketAsync(HttpClient hc, TicketModel model)

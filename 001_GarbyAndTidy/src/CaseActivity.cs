@@ -365,7 +365,7 @@ namespace GarbyAndTidy
                 FixListHeight(true);
             }
         }
-        private int GetImageSampleSize(Stream imageStream, int shortestSide)
+        internal static int GetImageSampleSize(Stream imageStream, int shortestSide)
         {
             var decodeBoundsOptions = new BitmapFactory.Options();
             decodeBoundsOptions.InJustDecodeBounds = true;
@@ -402,7 +402,7 @@ namespace GarbyAndTidy
             }
             return sampleSize;
         }
-        private byte[] ProcessImageStream(Stream imageStream, int shortestSide, int sampleSize, int? rotate = null)
+        internal static byte[] ProcessImageStream(Stream imageStream, int shortestSide, int sampleSize, int? rotate = null)
         {
             // Now that we have the sample size, we actually need to decode the normal, incroppped image, so we create some new options.
             var decodeOptions = new BitmapFactory.Options();

@@ -5,6 +5,14 @@ using System.ComponentModel.DataAnnotations;
 namespace GarbyAndTidy;
 
 
+public class ServiceAuthModel
+{
+    public string? UserName { get; set; }
+    public string? Password { get; set; }
+    public string? DeviceId { get; set; }
+    public string? DeviceName { get; set; }
+}
+
 public class PersonalDetailsModel
 {
     /// <summary>

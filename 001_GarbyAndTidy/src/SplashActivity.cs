@@ -26,6 +26,7 @@ namespace GarbyAndTidy
         protected override async void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
+            await StorageUtil.EnsureMigrated();
 
             SetContentView(Resource.Layout.splashlayout);
 

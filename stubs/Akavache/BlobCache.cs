@@ -38,6 +38,7 @@ namespace Akavache
         private static string _applicationName = "Akavache";
         private static IBlobCache _userAccount;
         private static IBlobCache _localMachine;
+        private static string _folder;
 
         /// <summary>Naming another application drops the caches of the one before.</summary>
         public static string ApplicationName
@@ -50,8 +51,7 @@ namespace Akavache
                     if (value == _applicationName)
                         return;
                     _applicationName = value;
-                    _userAccount = null;
-                    _localMachine = null;
+                    _folder = null;
                 }
             }
         }
@@ -61,20 +61,31 @@ namespace Akavache
 
         public static IBlobCache UserAccount
         {
-            get { lock (_gate) return _userAccount ??= Open("userblobs.db"); }
-            set { lock (_gate) _userAccount = value; }
+            get { lock (_gate) { InFolder(); return _userAccount ??= Open("userblobs.db"); } }
+            set { lock (_gate) { InFolder(); _userAccount = value; } }
         }
 
         public static IBlobCache LocalMachine
         {
-            get { lock (_gate) return _localMachine ??= Open("blobs.db"); }
+            get { lock (_gate) { InFolder(); return _localMachine ??= Open("blobs.db"); } }
+        }
+
+        /// <summary>The caches are those of the current folder; another folder starts afresh.</summary>
+        private static void InFolder()
+        {
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), _applicationName);
+            if (folder != _folder)
+            {
+                _folder = folder;
+                _userAccount = null;
+                _localMachine = null;
+            }
         }
 
         private static IBlobCache Open(string fileName)
         {
-            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), _applicationName);
-            Directory.CreateDirectory(folder);
-            return new SQLitePersistentBlobCache(Path.Combine(folder, fileName));
+            Directory.CreateDirectory(_folder);
+            return new SQLitePersistentBlobCache(Path.Combine(_folder, fileName));
         }
     }
 }
