@@ -218,6 +218,7 @@ namespace GarbyAndTidy
                     var i = FindViewById<ImageView>(Resource.Id.postImg);
                     i.SetImageBitmap(null);
                     i.Visibility = ViewStates.Gone;
+                    b3.SetText(um ? Resource.String.btn_image_choose_mt : Resource.String.btn_image_choose);
                     if (m.Image != null)
                     {
                         // The image is cached under the server's comment id so the new comment can

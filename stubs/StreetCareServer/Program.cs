@@ -51,7 +51,7 @@ public class Ticket
     public StoredImageModel? AfterImage { get; init; }
     public List<StoredImageModel> Images { get; init; } = new();
     internal List<string> ImageBodies = new();
-    internal GpsLocationModel? GpsLocation;
+    public GpsLocationModel? GpsLocation { get; init; }
     internal List<Comment> Comments = new();
     internal TicketFeedbackModel? Feedback;
 }
