@@ -199,9 +199,10 @@ namespace Android.Runtime
             }
         }
 
-        private static void WaitForQueue()
+        /// <summary>Waits until the first screen has its content, or the app is idle.</summary>
+        private static void WaitForFirstScreen()
         {
-            while (!_loop.Drained)
+            while (!_loop.Idle && (Top?.Content is null || !_loop.Drained))
                 Thread.Sleep(10);
         }
 
@@ -455,7 +456,7 @@ namespace Android.Runtime
         public static int RunShell(Assembly app, string[] args)
         {
             Start(app);
-            WaitForQueue();
+            WaitForFirstScreen();
             Console.Write(Screen());
             WaitForIdle();
             Console.Write(Screen());
