@@ -115,7 +115,6 @@ namespace Android.OS
         public void PutBoolean(string key, bool value) => Values[key] = value;
         public void PutInt(string key, int value) => Values[key] = value;
         public string GetString(string key, string defaultValue) => Values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
-        public string GetString(string key) => GetString(key, null);
         public double GetDouble(string key, double defaultValue) => Values.TryGetValue(key, out var v) && v is double d ? d : defaultValue;
         public bool GetBoolean(string key, bool defaultValue) => Values.TryGetValue(key, out var v) && v is bool b ? b : defaultValue;
         public int GetInt(string key, int defaultValue) => Values.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
@@ -256,8 +255,6 @@ namespace Android.App
             ResultData = data;
         }
 
-        public void SetResult(Result resultCode) => SetResult(resultCode, null);
-
         public virtual void Finish() => AndroidHost.Post(() => AndroidHost.FinishActivity(this));
 
         public virtual void Recreate() => AndroidHost.Post(() => AndroidHost.RecreateActivity(this));
@@ -360,8 +357,6 @@ namespace Android.Content
 
         public Intent PutExtra(string name, string value) => Put(name, value);
         public Intent PutExtra(string name, double value) => Put(name, value);
-        public Intent PutExtra(string name, bool value) => Put(name, value);
-        public Intent PutExtra(string name, int value) => Put(name, value);
         public Intent PutExtra(string name, Android.Net.Uri value) => Put(name, value);
         public string GetStringExtra(string name) => _extras?.GetString(name, null);
         public double GetDoubleExtra(string name, double defaultValue) => _extras is null ? defaultValue : _extras.GetDouble(name, defaultValue);

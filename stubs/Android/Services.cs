@@ -178,12 +178,9 @@ namespace Firebase.Messaging
             new Android.Gms.Tasks.Task { Inner = System.Threading.Tasks.Task.FromResult<Java.Lang.Object>(new Java.Lang.String(AndroidHost.Token)) };
     }
 
-    public class RemoteMessage : Java.Lang.Object { }
-
     public class FirebaseMessagingService : Service
     {
         public virtual void OnNewToken(string token) { }
-        public virtual void OnMessageReceived(RemoteMessage message) { }
-        public virtual void HandleIntent(Intent intent) => OnMessageReceived(new RemoteMessage());
+        public virtual void HandleIntent(Intent intent) { }
     }
 }
