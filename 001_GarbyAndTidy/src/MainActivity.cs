@@ -64,7 +64,8 @@ public class MainActivity : AppCompatActivity
 
     async Task ListCasesAsync()
     {
-        var suffix = UseMaltese ? "_mt" : "_en";
+        var um = UseMaltese;
+        var suffix = um ? "_mt" : "_en";
         _authDetails = await StorageUtil.GetCredentialsAsync();
         _cases = await AjaxUtil.GetMyTicketsAsync(NewClient(), _authDetails);
         var rows = new List<string>();
@@ -72,7 +73,7 @@ public class MainActivity : AppCompatActivity
         {
             var row = $"{c.TicketId} · {GetString(Resources.GetIdentifier(c.Status + suffix, "string", PackageName))} · {c.Complaint}";
             if (await StorageUtil.IsTicketDirtyAsync(c.TicketId!))
-                row += " · " + GetString(UseMaltese ? Resource.String.case_updated_mt : Resource.String.case_updated);
+                row += " · " + GetString(um ? Resource.String.case_updated_mt : Resource.String.case_updated);
             rows.Add(row);
         }
         FindViewById<ListView>(Resource.Id.cases).Adapter = new ArrayAdapter<string>(this, Android.Resource.Layout.SimpleListItem1, rows);

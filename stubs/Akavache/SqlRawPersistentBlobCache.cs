@@ -93,15 +93,21 @@ namespace Akavache.Sqlite3
                 Expiration = absoluteExpiration?.UtcTicks
             }));
 
-        private CacheElement Find(string key) => Live().FirstOrDefault(e => e.Key == key);
+        private CacheElement Find(string key) => Locked(() =>
+        {
+            RemoveExpired();
+            return Connection.Find<CacheElement>(key);
+        });
 
         /// <summary>The elements that have not expired; expired ones are removed.</summary>
         private List<CacheElement> Live() => Locked(() =>
         {
-            var now = DateTime.UtcNow.Ticks;
-            Connection.Execute("DELETE FROM CacheElement WHERE Expiration IS NOT NULL AND Expiration <= ?", now);
+            RemoveExpired();
             return Connection.Table<CacheElement>().ToList();
         });
+
+        private void RemoveExpired() =>
+            Connection.Execute("DELETE FROM CacheElement WHERE Expiration IS NOT NULL AND Expiration <= ?", DateTime.UtcNow.Ticks);
 
         private static T Read<T>(CacheElement element)
         {

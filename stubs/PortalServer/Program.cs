@@ -154,7 +154,7 @@ public static class PortalApp
     {
         -2 => Plain(html),
         -3 => Regex.Match(html, "<p>.*?</p>", RegexOptions.Singleline) is { Success: true } p ? p.Value : html,
-        > 0 => Plain(html) is var text && text.Length > numChars ? text[..numChars] : Plain(html),
+        > 0 => new string(Plain(html).Take(numChars).ToArray()),
         _ => html
     };
 
