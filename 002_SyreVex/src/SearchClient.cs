@@ -34,18 +34,19 @@ namespace SyreVex
         /// <returns>An IList object containing instances of Article</returns>
         public async Task<IList<Article>> GetAsync(string queryString, int articleoffset, int numArts, int numChars)
         {
-            // A null query or a count of zero or less returns null. The two-argument overload
-            // passes -1, so it always returns null.
-            if (queryString == null || numArts <= 0)
+            // A null query or a count of zero returns null. A negative numArts, as the
+            // two-argument overload passes, drops the parameter and leaves the count to the server.
+            if (queryString == null || numArts == 0)
                 return null;
 
             try
             {
                 var offset = articleoffset;
+                var artStr = (numArts < 0) ? String.Empty : string.Format("numArts={0}&", numArts);
                 // The query is lowercased and escaped as one value, so "+" and "-" reach the
                 // server encoded as part of the text. The path has a trailing slash before "?",
                 // unlike the other endpoints.
-                var url = string.Format("{0}/api/Article/Search/?numArts={1}&numChars={2}&lang={3}&offset={4}&query={5}&includeBody=true", Context.Url, numArts, numChars, Context.Language, offset, Uri.EscapeDataString(queryString.ToLowerInvariant()));
+                var url = string.Format("{0}/api/Article/Search/?{1}numChars={2}&lang={3}&offset={4}&query={5}&includeBody=true", Context.Url, artStr, numChars, Context.Language, offset, Uri.EscapeDataString(queryString.ToLowerInvariant()));
 
                 var limitReached = await Context.CachingProvider.CheckRateLimit(_cacheKey, _maxRequests);
 

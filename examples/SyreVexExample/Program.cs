@@ -26,7 +26,7 @@ namespace SyreVexExample
 
             var top = await portal.Menus().GetAsync(1);
             Console.WriteLine("Menu {0}: {1}", top?.Id, top?.Name);
-            foreach (var menu in await top.GetChildrenAsync() ?? Array.Empty<MenuEntry>())
+            foreach (var menu in (top == null ? null : await top.GetChildrenAsync()) ?? Array.Empty<MenuEntry>())
             {
                 Console.WriteLine("  Menu {0}: {1}", menu.Id, menu.Name);
                 foreach (var article in await menu.GetLatestArticlesAsync(3, 40) ?? Array.Empty<Article>())

@@ -95,9 +95,11 @@ public static class PortalApp
 
         app.MapGet("/api/Article/ContentItems/{menuId:int}", (int menuId, [AsParameters] ArticleQuery q) =>
         {
-            if (data.Menus.FirstOrDefault(m => m.Id == menuId) is not { } menu)
+            // Menu 0 is the portal root, which holds all of the portal's articles.
+            var menu = data.Menus.FirstOrDefault(m => m.Id == menuId);
+            if (menu is null && menuId != 0)
                 return Results.NotFound();
-            var articles = menu.Articles.Select(id => data.Articles.First(a => a.Id == id));
+            var articles = menu is null ? data.Articles : menu.Articles.Select(id => data.Articles.First(a => a.Id == id));
             return Results.Json(Page(q.Latest == true ? articles.OrderByDescending(a => a.Timestamp) : articles, q));
         });
 

@@ -87,11 +87,27 @@ namespace SyreVex.Tests
         }
 
         [Fact]
+        public async Task RootMenu_GivesAllTheArticles()
+        {
+            var root = _server.NewPortal().Menus().GetRoot();
+            Assert.Equal(Enumerable.Range(1, 10), (await root.GetArticlesAsync(-1)).Select(a => a.Id));
+            Assert.Equal(new[] { 11, 12 }, (await root.GetArticlesAsync(10, 5, -1)).Select(a => a.Id));
+            Assert.Equal(new[] { 11, 10, 9 }, (await root.GetLatestArticlesAsync(3, -1)).Select(a => a.Id));
+        }
+
+        [Fact]
         public async Task Search_KeepsRequiredAndDropsExcludedWords()
         {
             var found = await _server.NewPortal().Search().GetAsync("Square -christmas", 0, 10, -1);
             Assert.Equal(new[] { 7, 3 }, found.Select(a => a.Id));
             Assert.Equal(new[] { 9 }, (await _server.NewPortal().Search().GetAsync("square +market", 0, 10, -1)).Select(a => a.Id));
+        }
+
+        [Fact]
+        public async Task Search_WithoutACountLeavesItToTheServer()
+        {
+            Assert.Equal(new[] { 9, 7, 3 }, (await _server.NewPortal().Search().GetAsync("square", 0)).Select(a => a.Id));
+            Assert.Null(await _server.NewPortal().Search().GetAsync("square", 0, 0, -1));
         }
 
         [Fact]
