@@ -50,10 +50,12 @@ namespace GarbyAndTidy
                 FindViewById<TextView>(Resource.Id.about_title).SetText(Resource.String.about_title_mt);
                 // Resource names are the default namespace plus file name; a missing resource
                 // yields null and the reader throws.
-                s = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream($"{nameof(GarbyAndTidy)}.about_mt.html")).ReadToEnd();
+                using (var reader = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream($"{nameof(GarbyAndTidy)}.about_mt.html")))
+                    s = reader.ReadToEnd();
             }
             else
-                s = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream($"{nameof(GarbyAndTidy)}.about.html")).ReadToEnd();
+                using (var reader = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream($"{nameof(GarbyAndTidy)}.about.html")))
+                    s = reader.ReadToEnd();
 
             // Base64 keeps characters such as '#' or '%' in the HTML from being read as URL syntax
             // by LoadData.

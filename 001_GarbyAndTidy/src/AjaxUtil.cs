@@ -394,14 +394,16 @@ namespace GarbyAndTidy
                     // Old and new lists can overlap at the since boundary, so duplicates are
                     // dropped with CommentComparer. The list is then re-sorted by UpdateTime so
                     // the cache stays in time order.
+                    var cachedCount = tks.Count;
                     tks = tks.Concat(tksNew).Distinct(new CommentComparer()).OrderBy(c => c.UpdateTime).ToList();
 
                     // Insert in cache
                     await bc.InsertObject("my_ticket_" + id + "_comments", tks, DateTimeOffset.Now.AddDays(7)).ToTask();
                     await bc.Flush().ToTask();
-                    // True only when the server sent comments newer than the cached ones. A merge
-                    // that changes nothing still rewrites the cache.
-                    return tksNew.Count > 0;
+                    // True only when the merge added comments that were not cached yet; a comment
+                    // sent again at the since boundary is no update. A merge that changes nothing
+                    // still rewrites the cache.
+                    return tks.Count > cachedCount;
                 }
                 catch
                 {
@@ -697,6 +699,7 @@ namespace GarbyAndTidy
 
         public static async Task<bool> UpdateMessagingToken(HttpClient hc, ServiceAuthModel creds, string token)
         {
+            IsConnectionError = false;
             MemoryStream ms = new MemoryStream();
             StreamWriter sw = new StreamWriter(ms);
             try

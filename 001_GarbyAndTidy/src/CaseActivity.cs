@@ -189,7 +189,7 @@ namespace GarbyAndTidy
                 SetButtonEnabled(b2, false);
                 var b3 = FindViewById<Button>(Resource.Id.photo2);
                 SetButtonEnabled(b3, false);
-                var hc = new HttpClient(new HttpClientHandler() { UseCookies = true });
+                using var hc = new HttpClient(new HttpClientHandler() { UseCookies = true });
                 // Login runs on the same HttpClient because the session cookie kept by its handler
                 // is what authorises the post that follows.
                 await AjaxUtil.EnsureLoginAsync(hc, _authDetails);
@@ -460,8 +460,8 @@ namespace GarbyAndTidy
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Android.Content.PM.Permission[] grantResults)
         {
             // If any permission in the result is denied, nothing is done. An empty result array,
-            // such as from a cancelled request, counts as granted.
-            bool gr = true;
+            // such as from a cancelled request, counts as denied.
+            bool gr = grantResults.Length > 0;
             foreach (var pr in grantResults)
             {
                 gr = gr && pr == Android.Content.PM.Permission.Granted;
@@ -500,9 +500,8 @@ namespace GarbyAndTidy
                     case 1:
                     case 2:
                         Stream input = null;
-                        // Camera captures are written as JPEG to the fixed file, so the mime is
-                        // assumed. Gallery picks take the content provider's type, which may be
-                        // null.
+                        // ProcessImageStream re-encodes every photo, from the camera or the
+                        // gallery, as JPEG, so that is its mime whatever the source's type.
                         var mime = "image/jpeg";
                         if (requestCode == 1)
                         {
@@ -513,7 +512,6 @@ namespace GarbyAndTidy
                         else if (requestCode == 2)
                         {
 							input = ContentResolver.OpenInputStream(data.Data);
-                            mime = ContentResolver.GetType(data.Data);
                         }
                         var maxsize = 720;
                         var sampleSize = GetImageSampleSize(input, maxsize);
@@ -812,11 +810,10 @@ namespace GarbyAndTidy
                 b5.SetText(Resource.String.send_btn_submitFeedback_mt);
                 var f1 = FindViewById<TextView>(Resource.Id.msg);
                 f1.SetHint(Resource.String.msg_hint_mt);
-                // The text watcher is attached only in the Maltese branch, so in English the list
-                // height does not follow the message box as it grows.
-                f1.TextChanged += new EventHandler<TextChangedEventArgs>(OnTextChange);
                 FindViewById<TextView>(Resource.Id.ticketFeedback).SetHint(Resource.String.feedback_hint_mt);
             }
+            // In either language the list height follows the message box as it grows.
+            FindViewById<TextView>(Resource.Id.msg).TextChanged += new EventHandler<TextChangedEventArgs>(OnTextChange);
             FindViewById<ImageButton>(Resource.Id.starbtn1).Click += new EventHandler(OnStar1);
             FindViewById<ImageButton>(Resource.Id.starbtn2).Click += new EventHandler(OnStar2);
             FindViewById<ImageButton>(Resource.Id.starbtn3).Click += new EventHandler(OnStar3);

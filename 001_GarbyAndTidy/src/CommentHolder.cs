@@ -34,8 +34,8 @@ namespace GarbyAndTidy
 
         /// <summary>
         /// async void: callers cannot await or catch failures; a throw from the image download is
-        /// not returned to the adapter. Because rows are recycled, an earlier download can finish
-        /// after a later bind and show a picture for another comment.
+        /// not returned to the adapter. Because rows are recycled, a download that finishes after
+        /// the row is bound to another comment is dropped.
         /// </summary>
         public async void BindData(TicketCommentViewModel c)
         {
@@ -59,14 +59,16 @@ namespace GarbyAndTidy
             {
 
                 // A new handler and client are made per bind with an image, so each row that has a
-                // picture opens its own cookie store and connection.
+                // picture opens its own cookie store and connection, released when the bind ends.
                 var handler = new HttpClientHandler()
                 {
                     UseCookies = true
                 };
-                var client = new HttpClient(handler);
+                using var client = new HttpClient(handler);
 
                 var bytes = await AjaxUtil.GetCommentImageAsync(client, _authDetails, c.Id);
+                if (Comment != c)
+                    return;
                 // A null result hides the thumbnail, the same as a comment with no picture.
                 if(bytes != null)
                 {

@@ -46,7 +46,10 @@ namespace GarbyAndTidy
                 _act -= h;
             }
             handlers.Remove(a.GetType());
-            ticketsReverse.Remove(tickets[a.GetType()]);
+            // The ticket's reverse entry goes only while it is this screen type's; another type may
+            // have registered for the same ticket since.
+            if (ticketsReverse.GetValueOrDefault(tickets[a.GetType()]) == a.GetType())
+                ticketsReverse.Remove(tickets[a.GetType()]);
             tickets.Remove(a.GetType());
             activities.Remove(a.GetType());
         }
@@ -59,8 +62,8 @@ namespace GarbyAndTidy
 			
 			handlers.Add(a.GetType(), act );
 			tickets.Add(a.GetType(), id);
-            // Throws if another screen type already holds this ticket id.
-            ticketsReverse.Add(id, a.GetType());
+            // The latest screen type to register for a ticket id is the one notified for it.
+            ticketsReverse[id] = a.GetType();
 			activities.Add(a.GetType(), a);
 			
             if (_act == null)

@@ -138,7 +138,7 @@ public class LocationActivity : AndroidX.AppCompat.App.AppCompatActivity
             var orient = new ExifInterface(exifr).GetAttributeInt(ExifInterface.TagOrientation, (int)Orientation.Normal);
             exifr.Dispose();
             var outData = CaseActivity.ProcessImageStream(ContentResolver.OpenInputStream(data.Data), 720, sampleSize, orient);
-            _photo = new ImageModel { ImageBody = Convert.ToBase64String(outData), ImageMime = ContentResolver.GetType(data.Data) };
+            _photo = new ImageModel { ImageBody = Convert.ToBase64String(outData), ImageMime = "image/jpeg" };
             ShowPhoto();
         }
     }

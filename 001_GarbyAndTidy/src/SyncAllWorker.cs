@@ -29,7 +29,7 @@ public class SyncAllWorker : Worker
             var authDetails = await StorageUtil.GetCredentialsAsync();
 
             var httpMessageHandler = new HttpClientHandler { UseCookies = true };
-            var httpClient = new HttpClient(httpMessageHandler);
+            using var httpClient = new HttpClient(httpMessageHandler);
             await AjaxUtil.UpdateAllCommentsAsync(httpClient, authDetails);
 
             return true;

@@ -27,7 +27,7 @@ public class SyncOneWorker : Worker
             var authDetails = await StorageUtil.GetCredentialsAsync();
 
             var httpMessageHandler = new HttpClientHandler { UseCookies = true };
-            var httpClient = new HttpClient(httpMessageHandler);
+            using var httpClient = new HttpClient(httpMessageHandler);
             await AjaxUtil.UpdateCommentsAsync(httpClient, authDetails, _id);
 
             return true;

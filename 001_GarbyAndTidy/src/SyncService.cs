@@ -17,7 +17,8 @@ public class SyncService : FirebaseMessagingService
         await StorageUtil.StoreTokenSentAsync(false);
 
         var authDetails = await StorageUtil.GetCredentialsAsync();
-        var success = await AjaxUtil.UpdateMessagingToken(new HttpClient(new HttpClientHandler { UseCookies = true }), authDetails, token);
+        using var hc = new HttpClient(new HttpClientHandler { UseCookies = true });
+        var success = await AjaxUtil.UpdateMessagingToken(hc, authDetails, token);
 
         await StorageUtil.StoreTokenSentAsync(success);
     }
@@ -34,10 +35,11 @@ public class SyncService : FirebaseMessagingService
             {
                 var wm = WorkManager.GetInstance(this);
 #pragma warning disable CA2252 // This API requires opting into preview features
-                // Both sync kinds share the unique name "sync" with Append, so jobs run one after
-                // another rather than overlapping or replacing each other.
+                // Both sync kinds share the unique name "sync" with AppendOrReplace, so jobs run one
+                // after another rather than overlapping, and a chain whose last job failed is
+                // started afresh instead of failing every job appended to it.
                 wm.BeginUniqueWork("sync",
-                    ExistingWorkPolicy.Append,
+                    ExistingWorkPolicy.AppendOrReplace,
                     OneTimeWorkRequest.Builder.From<SyncAllWorker>()
                     .SetConstraints(new Constraints.Builder()
                         .SetRequiredNetworkType(NetworkType.Connected)
@@ -54,7 +56,7 @@ public class SyncService : FirebaseMessagingService
                 var wm = WorkManager.GetInstance(this);
 #pragma warning disable CA2252 // This API requires opting into preview features
                 wm.BeginUniqueWork("sync",
-                    ExistingWorkPolicy.Append,
+                    ExistingWorkPolicy.AppendOrReplace,
                     OneTimeWorkRequest.Builder.From<SyncOneWorker>()
                         .SetInputData(new Data.Builder()
                             .PutString("id", id)

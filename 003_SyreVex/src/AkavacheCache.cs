@@ -29,8 +29,8 @@ namespace SyreVex
 
 		public virtual async Task<T> FetchFromCacheAsync<T>(string key, HttpClient http, bool canRequest, int expiry)
 		{
-			// This overwrites the shared expiry field, so concurrent calls with different values
-			// affect each other.
+			// Entries are stored with this call's own expiry, not the shared field, which concurrent
+			// calls overwrite.
 			_expiry = expiry;
 			try
 			{
@@ -39,16 +39,16 @@ namespace SyreVex
 					return await _cache.GetOrFetchObject(key, async () =>
 					{
 						return await GetFromServer<T>(key, http);
-					}, DateTimeOffset.Now.AddSeconds(_expiry)).ToTask<T>();
+					}, DateTimeOffset.Now.AddSeconds(expiry)).ToTask<T>();
 				} else
 				{
 					T newPosts = default(T);
 					if (canRequest)
 					{
 						newPosts = await GetFromServer<T>(key, http);
-						// A failed download stores default(T) under the key for the whole expiry
-						// period.
-						await _cache.InsertObject(key, newPosts, DateTimeOffset.Now.AddSeconds(_expiry)).ToTask();
+						// A failed download stores nothing, so a stored copy is kept for later reads.
+						if (newPosts != null)
+							await _cache.InsertObject(key, newPosts, DateTimeOffset.Now.AddSeconds(expiry)).ToTask();
 					}
 					else 
 					{
@@ -105,7 +105,7 @@ namespace SyreVex
 					return await _cache.GetOrFetchObject(key, async () =>
 					{
 						return await GetLatestFromServer<T>(key, http);
-					}, DateTimeOffset.Now.AddSeconds(_expiry)).ToTask<List<T>>();
+					}, DateTimeOffset.Now.AddSeconds(expiry)).ToTask<List<T>>();
 				}
 				else
 				{
@@ -113,9 +113,10 @@ namespace SyreVex
 					if (canRequest)
 					{
 						newPosts = await GetLatestFromServer<T>(key, http);
-						// A null list from a failed download is stored as well, so later reads
-						// without a request return null.
-						await _cache.InsertObject(key, newPosts, DateTimeOffset.Now.AddSeconds(_expiry)).ToTask();
+						// A null list from a failed download is not stored, so later reads without a
+						// request get the stored copy.
+						if (newPosts != null)
+							await _cache.InsertObject(key, newPosts, DateTimeOffset.Now.AddSeconds(expiry)).ToTask();
 					}
 					else
 					{
@@ -193,9 +194,8 @@ namespace SyreVex
 				// + 1 here and is refused.
 				return rateLimit.RequestsMade <= limit;
 			}
-			// Over the limit, this wipes the whole cache, not only this key, so stored responses
-			// are lost too.
-			await _cache.InvalidateAll().ToTask();
+			// Over the limit, the count stays stored until its window ends, and stored responses
+			// are kept for the reads that may not request.
 			return false;
 		}
 

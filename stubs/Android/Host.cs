@@ -99,7 +99,7 @@ namespace Android.Runtime
         private static UiLoop _loop;
         private static Assembly _app;
         private static FirebaseMessagingService _service;
-        private static readonly ConcurrentDictionary<string, Task> _work = new();
+        private static readonly ConcurrentDictionary<string, Task<bool>> _work = new();
         private static (Activity Activity, int RequestCode)? _pendingPick;
         private static (Activity Activity, int RequestCode, Android.Net.Uri Output)? _pendingCamera;
 
@@ -271,29 +271,42 @@ namespace Android.Runtime
             activity.OnResume();
         }
 
-        internal static void EnqueueWork(string name, OneTimeWorkRequest request)
+        /// <summary>
+        /// Queues the work after the work before it of the same name. As on the platform, work
+        /// appended after work that fails fails too without running, unless AppendOrReplace finds
+        /// the work before it already failed and starts a new chain.
+        /// </summary>
+        internal static void EnqueueWork(string name, ExistingWorkPolicy policy, OneTimeWorkRequest request)
         {
             _loop.BeginBackground();
             lock (_work)
-                _work[name] = (_work.TryGetValue(name, out var before) ? before : Task.CompletedTask).ContinueWith(_ => RunWork(request), TaskScheduler.Default);
+            {
+                var before = _work.TryGetValue(name, out var last) ? last : Task.FromResult(true);
+                if (policy == ExistingWorkPolicy.AppendOrReplace && before.IsCompleted && !before.Result)
+                    before = Task.FromResult(true);
+                _work[name] = before.ContinueWith(done => RunWork(request, done.Result), TaskScheduler.Default);
+            }
         }
 
-        /// <summary>Runs the work, again with the attempt count raised while it asks to retry.</summary>
-        private static void RunWork(OneTimeWorkRequest request)
+        /// <summary>Runs the work, again with the attempt count raised while it asks to retry; false when it fails.</summary>
+        private static bool RunWork(OneTimeWorkRequest request, bool beforeSucceeded)
         {
             try
             {
-                for (var attempt = 0; ; attempt++)
+                for (var attempt = 0; beforeSucceeded; attempt++)
                 {
                     var worker = (Worker)Activator.CreateInstance(request.WorkerType, new Context(), new WorkerParameters { InputData = request.InputData, RunAttemptCount = attempt });
-                    if (worker.DoWork().Value != ListenableWorker.Result.Outcome.Retry)
-                        return;
+                    var outcome = worker.DoWork().Value;
+                    if (outcome != ListenableWorker.Result.Outcome.Retry)
+                        return outcome == ListenableWorker.Result.Outcome.Success;
                     Thread.Sleep(TimeSpan.FromMilliseconds(Math.Min(2000, request.Backoff.TotalMilliseconds * Math.Pow(2, attempt))));
                 }
+                return false;
             }
             catch (Exception e)
             {
                 Fail(e);
+                return false;
             }
             finally
             {

@@ -56,7 +56,7 @@ namespace AndroidX.Core.App
 
 namespace AndroidX.Work
 {
-    public enum ExistingWorkPolicy { Replace, Keep, Append }
+    public enum ExistingWorkPolicy { Replace, Keep, Append, AppendOrReplace }
     public enum NetworkType { NotRequired, Connected }
     public enum BackoffPolicy { Exponential, Linear }
 
@@ -130,9 +130,10 @@ namespace AndroidX.Work
     public class WorkContinuation : Java.Lang.Object
     {
         private readonly string _name;
+        private readonly ExistingWorkPolicy _policy;
         private readonly OneTimeWorkRequest _request;
-        internal WorkContinuation(string name, OneTimeWorkRequest request) { _name = name; _request = request; }
-        public void Enqueue() => AndroidHost.EnqueueWork(_name, _request);
+        internal WorkContinuation(string name, ExistingWorkPolicy policy, OneTimeWorkRequest request) { _name = name; _policy = policy; _request = request; }
+        public void Enqueue() => AndroidHost.EnqueueWork(_name, _policy, _request);
     }
 
     public class WorkManager : Java.Lang.Object
@@ -141,7 +142,7 @@ namespace AndroidX.Work
 
         /// <summary>Work of one unique name runs in order; Append queues this after the work before it.</summary>
         public WorkContinuation BeginUniqueWork(string uniqueWorkName, ExistingWorkPolicy existingWorkPolicy, OneTimeWorkRequest work) =>
-            new WorkContinuation(uniqueWorkName, work);
+            new WorkContinuation(uniqueWorkName, existingWorkPolicy, work);
     }
 }
 

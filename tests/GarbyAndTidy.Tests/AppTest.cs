@@ -43,7 +43,8 @@ public abstract class AppTest : IDisposable
     protected const string Down = "http://127.0.0.1:1/";
     protected readonly ServerFixture Server;
     protected readonly string Home = Path.Combine(Path.GetTempPath(), "garbyandtidy-tests", Guid.NewGuid().ToString("N"));
-    protected static readonly string Photo = MakePhoto();
+    protected static readonly string Photo = MakePhoto(SKEncodedImageFormat.Jpeg, "jpg");
+    protected static readonly string Png = MakePhoto(SKEncodedImageFormat.Png, "png");
     private bool _running;
 
     protected AppTest(ServerFixture server)
@@ -54,12 +55,12 @@ public abstract class AppTest : IDisposable
 
     protected static void UseServer(string url) => Environment.SetEnvironmentVariable("GARBYANDTIDY_API_URL", url);
 
-    private static string MakePhoto()
+    private static string MakePhoto(SKEncodedImageFormat format, string extension)
     {
-        var file = Path.Combine(Path.GetTempPath(), "garbyandtidy-tests-photo.jpg");
+        var file = Path.Combine(Path.GetTempPath(), "garbyandtidy-tests-photo." + extension);
         using var bitmap = new SKBitmap(800, 600);
         bitmap.Erase(SKColors.OliveDrab);
-        using var data = bitmap.Encode(SKEncodedImageFormat.Jpeg, 90);
+        using var data = bitmap.Encode(format, 90);
         File.WriteAllBytes(file, data.ToArray());
         return file;
     }

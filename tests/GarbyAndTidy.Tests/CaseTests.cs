@@ -17,7 +17,7 @@ public class CaseTests : AppTest
     [Fact]
     public void Comments_ArePostedWithTextAndPhotos()
     {
-        OpenNewCase("Graffiti on the wall");
+        var id = OpenNewCase("Graffiti on the wall");
         Assert.Contains("Write a comment or add a photo.", Do("tap send"));
         Assert.Contains("commentTextLabel TextView \"Still there\"", Do("dialog OK", "type msg Still there", "tap send"));
 
@@ -31,6 +31,10 @@ public class CaseTests : AppTest
         screen = Do("tap photo1", "camera " + Photo, "tap send");
         Assert.Contains("commentThumbnail ImageView 960x720", screen);
         Assert.Contains("photo2 Button \"Gallery\"", screen);
+
+        // A PNG from the gallery is sent as the JPEG that it was turned into.
+        Do("tap photo2", "pick " + Png, "tap send");
+        Assert.Equal("image/jpeg", Stored<List<TicketCommentViewModel>>($"my_ticket_{id}_comments").Last().Image.ImageMime);
     }
 
     [Fact]
@@ -92,6 +96,17 @@ public class CaseTests : AppTest
         Assert.Contains($"#0 {id} · Open · Overflowing bin · updated", Do("push sync-all", "rotate"));
         Assert.Contains("commentTextLabel TextView \"Emptied this morning\"", Do("item cases 0"));
         Assert.Contains($"#0 {id} · Open · Overflowing bin\n", Do("back").Replace("\r", ""));
+    }
+
+    [Fact]
+    public void SyncOne_RunsAgainAfterASyncThatFailed()
+    {
+        var id = OpenNewCase("Fallen tree");
+        UseServer(Down);
+        Do("push sync-one " + id);
+        UseServer(Server.Url);
+        Server.Council(id, "Comment", "Cleared");
+        Assert.Contains("commentTextLabel TextView \"Cleared\"", Do("push sync-one " + id));
     }
 
     [Fact]

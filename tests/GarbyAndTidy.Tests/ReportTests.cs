@@ -55,7 +55,7 @@ public class ReportTests : AppTest
     {
         Launch();
         var screen = Do("gps 35.9 14.5", "tap reportButton", "rotate", "tap button_police", "type complaint Blocked pavement",
-            "select locality 2", "select street 3", "type phone 21234567", "tap photoButton", "pick " + Photo, "rotate");
+            "select locality 2", "select street 3", "type phone 21234567", "tap photoButton", "pick " + Png, "rotate");
         Assert.Contains("complaint EditText \"Blocked pavement\"", screen);
         Assert.Contains("locality Spinner \"Sliema\"", screen);
         Assert.Contains("street Spinner \"The Strand\"", screen);
@@ -64,6 +64,6 @@ public class ReportTests : AppTest
 
         Do("tap sendButton");
         var ticket = Server.Data.Tickets.Last(t => t.Complaint == "Blocked pavement");
-        Assert.Equal(("Enforcement", 35.9, 14.5, 1), (ticket.Category, ticket.GpsLocation.Latitude, ticket.GpsLocation.Longitude, ticket.Images.Count));
+        Assert.Equal(("Enforcement", 35.9, 14.5, "image/jpeg"), (ticket.Category, ticket.GpsLocation.Latitude, ticket.GpsLocation.Longitude, ticket.Images.Single().ImageMime));
     }
 }

@@ -2,6 +2,10 @@ using System.ComponentModel.DataAnnotations;
 using System.Reactive.Threading.Tasks;
 using System.Xml.Linq;
 using Akavache;
+using Android.Runtime;
+using Android.Views;
+using Android.Widget;
+using AndroidX.RecyclerView.Widget;
 using Xunit;
 
 namespace GarbyAndTidy.Tests;
@@ -51,14 +55,46 @@ public class RuleTests : AppTest
         await AjaxUtil.PostTicketCommentAsync(hc, id, new TicketCommentModel { Text = "two" });
         await AjaxUtil.CacheTicketCommentsAsync(Client(), creds, id);
 
-        // The cached copy of "two" is dated before "one", so the server sends "two" again.
+        // The cached copy of "two" is dated before "one", so the server sends "two" again: nothing new.
         var key = "my_ticket_" + id + "_comments";
         var cached = Stored<List<TicketCommentViewModel>>(key);
         cached[1].UpdateTime = cached[0].UpdateTime.AddSeconds(-1);
         await BlobCache.UserAccount.InsertObject(key, cached).ToTask();
 
-        Assert.True(await AjaxUtil.UpdateTicketCommentsAsync(Client(), creds, id));
+        Assert.False(await AjaxUtil.UpdateTicketCommentsAsync(Client(), creds, id));
         Assert.Equal(new[] { "two", "one" }, Stored<List<TicketCommentViewModel>>(key).Select(c => c.Text));
+    }
+
+    [Fact]
+    public async Task CommentRow_ShowsOnlyThePictureOfTheCommentBoundLast()
+    {
+        Launch();
+        var creds = Credentials();
+        var hc = Client();
+        var id = await NewTicket(hc, creds);
+        var photo = new ImageModel { ImageBody = Convert.ToBase64String(File.ReadAllBytes(Photo)), ImageMime = "image/jpeg" };
+        var comments = new List<TicketCommentViewModel> { await AjaxUtil.PostTicketCommentAsync(hc, id, new TicketCommentModel { Text = "see", Image = photo }), new() { Text = "no photo" } };
+        var adapter = new CommentAdapter(AndroidHost.Top, comments, creds);
+        RecyclerView.ViewHolder row = null;
+        // The row is recycled for the second comment while the first one's picture downloads.
+        AndroidHost.Top.RunOnUiThread(() => { row = adapter.OnCreateViewHolder(null, 0); adapter.OnBindViewHolder(row, 0); adapter.OnBindViewHolder(row, 1); });
+        AndroidHost.WaitForIdle();
+        Assert.Equal(ViewStates.Gone, row.ItemView.FindViewById<ImageView>(Resource.Id.commentThumbnail).Visibility);
+    }
+
+    [Fact]
+    public void CommentWatcher_KeepsNotifyingTheScreenThatStillWatchesATicket()
+    {
+        Launch();
+        var watcher = new CommentWatcher();
+        var told = new List<string>();
+        var about = new AboutActivity();
+        watcher.AddHandler(about, () => told.Add("about"), "GT-1");
+        watcher.AddHandler(new MainActivity(), () => told.Add("main"), "GT-1");
+        watcher.RemoveHandler(about);
+        watcher.NotifyActivity("GT-1");
+        AndroidHost.WaitForIdle();
+        Assert.Equal(new[] { "main" }, told);
     }
 
     [Fact]

@@ -129,7 +129,7 @@ namespace SyreVex.Tests
         }
 
         [Fact]
-        public async Task RateLimitMode_ServesTheStoredCopyThenNothingThenTheServer()
+        public async Task RateLimitMode_ServesTheStoredCopyPastTheLimit()
         {
             var articles = _server.NewCachedPortal(cacheMode: false).Articles();
             for (var i = 1; i <= 3; i++)
@@ -140,10 +140,9 @@ namespace SyreVex.Tests
             }
             var count = _server.Data.Requests;
             Assert.Equal(5, (await articles.GetAsync(5)).Id);
-            Assert.Null(await articles.GetAsync(5));
-            Assert.Equal(count, _server.Data.Requests);
             Assert.Equal(5, (await articles.GetAsync(5)).Id);
-            Assert.Equal(count + 1, _server.Data.Requests);
+            Assert.Equal(5, (await articles.GetAsync(5)).Id);
+            Assert.Equal(count, _server.Data.Requests);
         }
     }
 }

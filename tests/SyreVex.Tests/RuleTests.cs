@@ -18,7 +18,7 @@ namespace SyreVex.Tests
         }
 
         [Fact]
-        public async Task CheckRateLimit_RefusesPastTheLimitThenEmptiesTheCache()
+        public async Task CheckRateLimit_RefusesPastTheLimitAndKeepsTheCache()
         {
             var cache = new AkavacheCache("syrevex-tests-" + Guid.NewGuid().ToString("N"));
             await Akavache.BlobCache.UserAccount.InsertObject("stored", "copy").ToTask();
@@ -27,8 +27,8 @@ namespace SyreVex.Tests
             Assert.True(await cache.CheckRateLimit("attempts", 2));
             Assert.False(await cache.CheckRateLimit("attempts", 2));
             Assert.False(await cache.CheckRateLimit("attempts", 2));
-            Assert.DoesNotContain("stored", await Akavache.BlobCache.UserAccount.GetAllKeys().ToTask());
-            Assert.True(await cache.CheckRateLimit("attempts", 2));
+            Assert.False(await cache.CheckRateLimit("attempts", 2));
+            Assert.Contains("stored", await Akavache.BlobCache.UserAccount.GetAllKeys().ToTask());
         }
     }
 }
