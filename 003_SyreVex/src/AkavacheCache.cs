@@ -16,22 +16,17 @@ namespace SyreVex
 	{
 		Akavache.IBlobCache _cache;
 		const int _hour = 3600;
-		int _expiry;
 
 		public virtual bool Cache { get; set; }
 
 		public AkavacheCache(string appName)
 		{
 			Akavache.BlobCache.ApplicationName = appName;
-			_expiry = 600;
 			_cache = Akavache.BlobCache.UserAccount;
 		}
 
 		public virtual async Task<T> FetchFromCacheAsync<T>(string key, HttpClient http, bool canRequest, int expiry)
 		{
-			// Entries are stored with this call's own expiry, not the shared field, which concurrent
-			// calls overwrite.
-			_expiry = expiry;
 			try
 			{
 				if (Cache)
@@ -97,7 +92,6 @@ namespace SyreVex
 		public virtual async Task<IList<T>> FetchLatestFromCacheAsync<T>(string key, HttpClient http, bool canRequest, int expiry)
 		{
 			System.Console.WriteLine(key);
-			_expiry = expiry;
 			try
 			{
 				if (Cache)

@@ -293,7 +293,9 @@ namespace Android.Runtime
         {
             try
             {
-                for (var attempt = 0; beforeSucceeded; attempt++)
+                if (!beforeSucceeded)
+                    return false;
+                for (var attempt = 0; ; attempt++)
                 {
                     var worker = (Worker)Activator.CreateInstance(request.WorkerType, new Context(), new WorkerParameters { InputData = request.InputData, RunAttemptCount = attempt });
                     var outcome = worker.DoWork().Value;
@@ -301,7 +303,6 @@ namespace Android.Runtime
                         return outcome == ListenableWorker.Result.Outcome.Success;
                     Thread.Sleep(TimeSpan.FromMilliseconds(Math.Min(2000, request.Backoff.TotalMilliseconds * Math.Pow(2, attempt))));
                 }
-                return false;
             }
             catch (Exception e)
             {
