@@ -37,13 +37,13 @@ namespace SyreVex
 					}, DateTimeOffset.Now.AddSeconds(expiry)).ToTask<T>();
 				} else
 				{
-					T newPosts = default(T);
+					T result = default(T);
 					if (canRequest)
 					{
-						newPosts = await GetFromServer<T>(key, http);
+						result = await GetFromServer<T>(key, http);
 						// A failed download stores nothing, so a stored copy is kept for later reads.
-						if (newPosts != null)
-							await _cache.InsertObject(key, newPosts, DateTimeOffset.Now.AddSeconds(expiry)).ToTask();
+						if (result != null)
+							await _cache.InsertObject(key, result, DateTimeOffset.Now.AddSeconds(expiry)).ToTask();
 					}
 					else 
 					{
@@ -51,13 +51,13 @@ namespace SyreVex
 						{
 							// When a request is not allowed, only a stored copy is served; a
 							// missing key yields default(T).
-							newPosts = await _cache.GetObject<T>(key).ToTask();
+							result = await _cache.GetObject<T>(key).ToTask();
 						}
 						catch (KeyNotFoundException)
 						{
 						}
 					}
-					return newPosts;
+					return result;
 				}
 			}
 			catch
@@ -72,10 +72,10 @@ namespace SyreVex
 		{
 			try
 			{
-				var httpResponsePosts = await http.GetAsync(url);
-				if (httpResponsePosts.IsSuccessStatusCode)
+				var response = await http.GetAsync(url);
+				if (response.IsSuccessStatusCode)
 				{
-					return JsonConvert.DeserializeObject<T>(await httpResponsePosts.Content.ReadAsStringAsync());
+					return JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync());
 				}
 				else {
 					return default(T);
@@ -103,26 +103,26 @@ namespace SyreVex
 				}
 				else
 				{
-					List<T> newPosts = null;
+					List<T> result = null;
 					if (canRequest)
 					{
-						newPosts = await GetLatestFromServer<T>(key, http);
+						result = await GetLatestFromServer<T>(key, http);
 						// A null list from a failed download is not stored, so later reads without a
 						// request get the stored copy.
-						if (newPosts != null)
-							await _cache.InsertObject(key, newPosts, DateTimeOffset.Now.AddSeconds(expiry)).ToTask();
+						if (result != null)
+							await _cache.InsertObject(key, result, DateTimeOffset.Now.AddSeconds(expiry)).ToTask();
 					}
 					else
 					{
 						try
 						{
-							newPosts = await _cache.GetObject<List<T>>(key).ToTask();
+							result = await _cache.GetObject<List<T>>(key).ToTask();
 						}
 						catch (KeyNotFoundException)
 						{
 						}
 					}
-					return newPosts;
+					return result;
 				}
 
 			}
@@ -141,10 +141,10 @@ namespace SyreVex
 		{
 			try
 			{
-				var httpResponsePosts = await http.GetAsync(url);
-				if (httpResponsePosts.IsSuccessStatusCode)
+				var response = await http.GetAsync(url);
+				if (response.IsSuccessStatusCode)
 				{
-					return JsonConvert.DeserializeObject<List<T>>(await httpResponsePosts.Content.ReadAsStringAsync());
+					return JsonConvert.DeserializeObject<List<T>>(await response.Content.ReadAsStringAsync());
 				}
 				else {
 					return null;

@@ -61,9 +61,9 @@ namespace SyreVex
 
             // The rate check runs before the fetch so the provider can decide whether to hit the
             // server or serve stale data. Every call counts, including cache hits.
-            var limitReached = await Context.CachingProvider.CheckRateLimit(_cacheKey, _maxRequests);
+            var canRequest = await Context.CachingProvider.CheckRateLimit(_cacheKey, _maxRequests);
 
-            var article = await Context.CachingProvider.FetchFromCacheAsync<Article>(url, Http, limitReached, _expiry);
+            var article = await Context.CachingProvider.FetchFromCacheAsync<Article>(url, Http, canRequest, _expiry);
             // Null means not found, request failure or a provider error. Only returned objects get
             // the context.
             if (article != null)
@@ -81,7 +81,7 @@ namespace SyreVex
 
         /// <param name="id">The id of the article to fetch</param>
         /// <returns>A single instance of class Article</returns>
-        public async Task<Article> GetAsync(int id) => await GetAsync(id, numChars: -1, attachments: true, embed: true, meta: true, bodies: true);
+        public async Task<Article> GetAsync(int id) => await GetAsync(id, numChars: BodyText.All, attachments: true, embed: true, meta: true, bodies: true);
 
         /// <summary>Gets a number of the latest portal articles, including attachments, embed code, metadata and all existing translations</summary>
         /// <param name="offset">An int of the optional article offset. If not specified, no offset is used</param>
@@ -101,14 +101,14 @@ namespace SyreVex
             // for the query string.
             var url = string.Format("{0}/api/Article/LatestItems?numChars={1}{2}&lang={3}&link=false&attachments={4}&embed={5}&offset={6}&meta={7}&bodies={8}", Context.Url, numChars, artStr, Context.Language, attachments.ToString().ToLowerInvariant(), embed.ToString().ToLowerInvariant(), offset, meta.ToString().ToLowerInvariant(), bodies.ToString().ToLowerInvariant());
 
-            var limitReached = await Context.CachingProvider.CheckRateLimit(_cacheKey, _maxRequests);
+            var canRequest = await Context.CachingProvider.CheckRateLimit(_cacheKey, _maxRequests);
 
-            var articles = await Context.CachingProvider.FetchLatestFromCacheAsync<Article>(url, Http, limitReached, _expiry);
+            var articles = await Context.CachingProvider.FetchLatestFromCacheAsync<Article>(url, Http, canRequest, _expiry);
             // The result can be null on failure or empty when there are no articles. Both are
             // returned as is.
             if (articles != null && articles.Count > 0)
-                foreach (var arti in articles)
-                    arti.SetContext(Context, Http);
+                foreach (var article in articles)
+                    article.SetContext(Context, Http);
             return articles;
         }
 

@@ -15,14 +15,14 @@ namespace SyreVex
     }
 
     /// <summary>
-    /// A caching strategy. Implementations receive limitReached from CheckRateLimit and decide
+    /// A caching strategy. Implementations receive canRequest from CheckRateLimit and decide
     /// whether to call the server.
     /// </summary>
     public interface ICachingProvider
     {
         bool Cache { get; set; }
-        Task<T> FetchFromCacheAsync<T>(string url, HttpClient http, bool limitReached, int expiry);
-        Task<IList<T>> FetchLatestFromCacheAsync<T>(string url, HttpClient http, bool limitReached, int expiry);
+        Task<T> FetchFromCacheAsync<T>(string url, HttpClient http, bool canRequest, int expiry);
+        Task<IList<T>> FetchLatestFromCacheAsync<T>(string url, HttpClient http, bool canRequest, int expiry);
 
         bool Invalidate(string url);
         bool Invalidate(IEnumerable<string> keys);
@@ -33,8 +33,8 @@ namespace SyreVex
         bool InvalidateAllObjects<T>();
 
         /// <summary>
-        /// Implementations count attempts per key. A true result means the caller's limit has been
-        /// reached.
+        /// Implementations count attempts per key. A true result means a request may go ahead; the
+        /// caller hands it on as canRequest.
         /// </summary>
         Task<bool> CheckRateLimit(string key, int limit);
     }

@@ -37,15 +37,15 @@ namespace SyreVex
                 return null;
             // Builds a local reference without any request, so Name and other fields stay unset
             // except for the root.
-            var entr = new MenuEntry();
-            entr.Id = id;
-            entr.SetContext(Context, Http);
+            var entry = new MenuEntry();
+            entry.Id = id;
+            entry.SetContext(Context, Http);
 
             // Set name explicitly for root
             if (id == 0)
-                entr.Name = "Portal";
+                entry.Name = "Portal";
 
-            return entr;
+            return entry;
         }
 
         /// <summary>Gets a menu reference to the portal root (same as calling GetReference with id = 0)</summary>
@@ -68,9 +68,9 @@ namespace SyreVex
             // does not return cached entries from another language.
             var url = string.Format("{0}/api/Menu/MenuItem/{1}?lang={2}", Context.Url, id, Context.Language);
 
-            var limitReached = await Context.CachingProvider.CheckRateLimit(_cacheKey, _maxRequests);
+            var canRequest = await Context.CachingProvider.CheckRateLimit(_cacheKey, _maxRequests);
 
-            var menu = await Context.CachingProvider.FetchFromCacheAsync<MenuEntry>(url, Http, limitReached, _expiry);
+            var menu = await Context.CachingProvider.FetchFromCacheAsync<MenuEntry>(url, Http, canRequest, _expiry);
             if (menu != null)
                 menu.SetContext(Context, Http);
             return menu;

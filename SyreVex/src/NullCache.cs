@@ -8,12 +8,12 @@ using Newtonsoft.Json;
 namespace SyreVex
 {
     /// <summary>
-    /// Default provider: every call goes straight to the server. The limitReached and expiry
+    /// Default provider: every call goes straight to the server. The canRequest and expiry
     /// arguments are ignored, and invalidation always reports success.
     /// </summary>
     public class NullCache : ICachingProvider
     {
-        private static NullCache _seInstance;
+        private static NullCache _instance;
 
         private NullCache() { }
 
@@ -26,11 +26,11 @@ namespace SyreVex
             {
                 // Lazy initialization without a lock. Concurrent first access can create two
                 // instances, which is harmless because the class is stateless apart from Cache.
-                if (_seInstance == null)
+                if (_instance == null)
                 {
-                    _seInstance = new NullCache();
+                    _instance = new NullCache();
                 }
-                return _seInstance;
+                return _instance;
             }
         }
 
@@ -62,7 +62,7 @@ namespace SyreVex
         public bool InvalidateObject<T>(string url) => true;
         public bool InvalidateObjects<T>(IEnumerable<string> keys) => true;
         /// <summary>
-        /// Always reports the limit as not reached, so requests are never throttled.
+        /// Always gives false, which the fetches ignore, so requests are never throttled.
         /// </summary>
         public Task<bool> CheckRateLimit(string key, int limit) => Task.FromResult(false);
 

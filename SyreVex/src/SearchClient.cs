@@ -41,19 +41,18 @@ namespace SyreVex
 
             try
             {
-                var offset = articleoffset;
                 var artStr = (numArts < 0) ? String.Empty : string.Format("numArts={0}&", numArts);
                 // The query is lowercased and escaped as one value, so "+" and "-" reach the
                 // server encoded as part of the text. The path has a trailing slash before "?",
                 // unlike the other endpoints.
-                var url = string.Format("{0}/api/Article/Search/?{1}numChars={2}&lang={3}&offset={4}&query={5}&includeBody=true", Context.Url, artStr, numChars, Context.Language, offset, Uri.EscapeDataString(queryString.ToLowerInvariant()));
+                var url = string.Format("{0}/api/Article/Search/?{1}numChars={2}&lang={3}&offset={4}&query={5}&includeBody=true", Context.Url, artStr, numChars, Context.Language, articleoffset, Uri.EscapeDataString(queryString.ToLowerInvariant()));
 
-                var limitReached = await Context.CachingProvider.CheckRateLimit(_cacheKey, _maxRequests);
+                var canRequest = await Context.CachingProvider.CheckRateLimit(_cacheKey, _maxRequests);
 
-                var articles = await Context.CachingProvider.FetchLatestFromCacheAsync<Article>(url, Http, limitReached, _expiry);
+                var articles = await Context.CachingProvider.FetchLatestFromCacheAsync<Article>(url, Http, canRequest, _expiry);
                 if (articles != null && articles.Count > 0)
-                    foreach (var arti in articles)
-                        arti.SetContext(Context, Http);
+                    foreach (var article in articles)
+                        article.SetContext(Context, Http);
                 return articles;
             }
             catch (Exception) { return null; }
@@ -62,6 +61,6 @@ namespace SyreVex
         /// <param name="queryString">The query string to use, in UTF8 or comparable format. The string will be interpreted as one single word</param>
         /// <param name="articleoffset">An int of the optional article offset. If not specified, no offset is used</param>
         /// <returns>An IList object containing instances of Article</returns>
-        public async Task<IList<Article>> GetAsync(string queryString, int articleoffset) => await GetAsync(queryString, articleoffset, -1, -1);
+        public async Task<IList<Article>> GetAsync(string queryString, int articleoffset) => await GetAsync(queryString, articleoffset, -1, BodyText.All);
     }
 }

@@ -76,12 +76,12 @@ namespace SyreVex.Models
 
             var url = string.Format("{0}/api/Menu/Menu/{1}?lang={2}", Context.Url, Id, Context.Language);
 
-            var limitReached = await Context.CachingProvider.CheckRateLimit(_cacheKey, _maxRequests);
+            var canRequest = await Context.CachingProvider.CheckRateLimit(_cacheKey, _maxRequests);
 
-            var children = await Context.CachingProvider.FetchLatestFromCacheAsync<MenuEntry>(url, Http, limitReached, _expiry);
+            var children = await Context.CachingProvider.FetchLatestFromCacheAsync<MenuEntry>(url, Http, canRequest, _expiry);
             if (children != null && children.Count > 0)
-                foreach (var chil in children)
-                    chil.SetContext(Context, Http);
+                foreach (var child in children)
+                    child.SetContext(Context, Http);
             return children;
         }
 
@@ -105,13 +105,13 @@ namespace SyreVex.Models
             // This uses the plural ContentItems endpoint with the menu id in the path.
             var url = string.Format("{0}/api/Article/ContentItems/{1}?numChars={2}{3}&lang={4}&link=false&attachments={5}&embed={6}&offset={7}&meta={8}&bodies={9}", Context.Url, Id, numChars, artStr, Context.Language, attachments.ToString().ToLowerInvariant(), embed.ToString().ToLowerInvariant(), offset, meta.ToString().ToLowerInvariant(), bodies.ToString().ToLowerInvariant());
 
-            var limitReached = await Context.CachingProvider.CheckRateLimit(_cacheKey, _maxRequests);
+            var canRequest = await Context.CachingProvider.CheckRateLimit(_cacheKey, _maxRequests);
 
             // Article reads from a menu count against the menu bucket, not the article one.
-            var articles = await Context.CachingProvider.FetchLatestFromCacheAsync<Article>(url, Http, limitReached, _expiry);
+            var articles = await Context.CachingProvider.FetchLatestFromCacheAsync<Article>(url, Http, canRequest, _expiry);
             if (articles != null && articles.Count > 0)
-                foreach (var arti in articles)
-                    arti.SetContext(Context, Http);
+                foreach (var article in articles)
+                    article.SetContext(Context, Http);
             return articles;
         }
 
@@ -162,13 +162,13 @@ namespace SyreVex.Models
             // key.
             var url = string.Format("{0}/api/Article/ContentItems/{1}?numChars={2}{3}&lang={4}&link=false&attachments={5}&embed={6}&offset={7}&meta={8}&bodies={9}&latest=true", Context.Url, Id, numChars, artStr, Context.Language, attachments.ToString().ToLowerInvariant(), embed.ToString().ToLowerInvariant(), offset, meta.ToString().ToLowerInvariant(), bodies.ToString().ToLowerInvariant());
 
-            var limitReached = await Context.CachingProvider.CheckRateLimit(_cacheKey, _maxRequests);
+            var canRequest = await Context.CachingProvider.CheckRateLimit(_cacheKey, _maxRequests);
 
             // Results are null on failure or when rate-limited by a provider.
-            var articles = await Context.CachingProvider.FetchLatestFromCacheAsync<Article>(url, Http, limitReached, _expiry);
+            var articles = await Context.CachingProvider.FetchLatestFromCacheAsync<Article>(url, Http, canRequest, _expiry);
             if (articles != null && articles.Count > 0)
-                foreach (var arti in articles)
-                    arti.SetContext(Context, Http);
+                foreach (var article in articles)
+                    article.SetContext(Context, Http);
             return articles;
         }
 
