@@ -333,11 +333,11 @@ namespace GarbyAndTidy
                 // Perform request
                 await EnsureLoginAsync(hc, creds);
                 var resp = await hc.GetStringAsync(URL + "/api/Ticket/GetTicketComments/" + id);
-                var tks = JsonConvert.DeserializeObject<List<TicketCommentViewModel>>(resp, new JsonSerializerSettings { DateTimeZoneHandling = DateTimeZoneHandling.Local });
+                var comments = JsonConvert.DeserializeObject<List<TicketCommentViewModel>>(resp, new JsonSerializerSettings { DateTimeZoneHandling = DateTimeZoneHandling.Local });
                 // Insert in cache
-                await bc.InsertObject("my_ticket_" + id + "_comments", tks, DateTimeOffset.Now.AddDays(7)).ToTask();
+                await bc.InsertObject("my_ticket_" + id + "_comments", comments, DateTimeOffset.Now.AddDays(7)).ToTask();
                 await bc.Flush().ToTask();
-                return tks;
+                return comments;
             }
             catch
             {
@@ -353,9 +353,9 @@ namespace GarbyAndTidy
             var bc = BlobCache.UserAccount;
             await EnsureLoginAsync(hc, creds);
             var resp = await hc.GetStringAsync(URL + "/api/Ticket/GetTicketComments/" + id);
-            var tks = JsonConvert.DeserializeObject<List<TicketCommentViewModel>>(resp, new JsonSerializerSettings { DateTimeZoneHandling = DateTimeZoneHandling.Local });
+            var comments = JsonConvert.DeserializeObject<List<TicketCommentViewModel>>(resp, new JsonSerializerSettings { DateTimeZoneHandling = DateTimeZoneHandling.Local });
             // Insert in cache
-            await bc.InsertObject("my_ticket_" + id + "_comments", tks, DateTimeOffset.Now.AddDays(7)).ToTask();
+            await bc.InsertObject("my_ticket_" + id + "_comments", comments, DateTimeOffset.Now.AddDays(7)).ToTask();
             await bc.Flush().ToTask();
         }
 
@@ -368,18 +368,18 @@ namespace GarbyAndTidy
             var keys = (await bc.GetAllKeys().ToTask());
             if (keys.Contains("my_ticket_" + id + "_comments"))
             {
-                var tks = await bc.GetObject<List<TicketCommentViewModel>>("my_ticket_" + id + "_comments").ToTask();
+                var comments = await bc.GetObject<List<TicketCommentViewModel>>("my_ticket_" + id + "_comments").ToTask();
                 // An empty cached list has no latest time to ask from, so it is refetched in full
                 // instead.
-                if (tks.Count == 0)
+                if (comments.Count == 0)
                 {
                     await CacheTicketCommentsAsync(hc, creds, id);
-                    tks = await bc.GetObject<List<TicketCommentViewModel>>("my_ticket_" + id + "_comments").ToTask();
+                    comments = await bc.GetObject<List<TicketCommentViewModel>>("my_ticket_" + id + "_comments").ToTask();
                     // After a full refetch, any comments at all count as an update.
-                    return tks.Count > 0;
+                    return comments.Count > 0;
                 }
                 // Get last stored comment date and ask for updates
-                var latestTime = tks.Select(cmt => cmt.UpdateTime).Aggregate(tks[0].UpdateTime, (acc, cur) => cur > acc ? cur : acc);
+                var latestTime = comments.Select(cmt => cmt.UpdateTime).Aggregate(comments[0].UpdateTime, (acc, cur) => cur > acc ? cur : acc);
                 // This is the JSON form of the UTC time, quotes included, and it is put into the
                 // query string as is. Comments are deserialized to local time, so it is turned
                 // back to UTC here first.
@@ -390,20 +390,20 @@ namespace GarbyAndTidy
                     // Perform request
                     await EnsureLoginAsync(hc, creds);
                     var resp = await hc.GetStringAsync($"{URL}/api/Ticket/GetTicketComments/{id}?since={since}");
-                    var tksNew = JsonConvert.DeserializeObject<List<TicketCommentViewModel>>(resp, new JsonSerializerSettings { DateTimeZoneHandling = DateTimeZoneHandling.Local });
+                    var newComments = JsonConvert.DeserializeObject<List<TicketCommentViewModel>>(resp, new JsonSerializerSettings { DateTimeZoneHandling = DateTimeZoneHandling.Local });
                     // Old and new lists can overlap at the since boundary, so duplicates are
                     // dropped with CommentComparer. The list is then re-sorted by UpdateTime so
                     // the cache stays in time order.
-                    var cachedCount = tks.Count;
-                    tks = tks.Concat(tksNew).Distinct(new CommentComparer()).OrderBy(c => c.UpdateTime).ToList();
+                    var cachedCount = comments.Count;
+                    comments = comments.Concat(newComments).Distinct(new CommentComparer()).OrderBy(c => c.UpdateTime).ToList();
 
                     // Insert in cache
-                    await bc.InsertObject("my_ticket_" + id + "_comments", tks, DateTimeOffset.Now.AddDays(7)).ToTask();
+                    await bc.InsertObject("my_ticket_" + id + "_comments", comments, DateTimeOffset.Now.AddDays(7)).ToTask();
                     await bc.Flush().ToTask();
                     // True only when the merge added comments that were not cached yet; a comment
                     // sent again at the since boundary is no update. A merge that changes nothing
                     // still rewrites the cache.
-                    return tks.Count > cachedCount;
+                    return comments.Count > cachedCount;
                 }
                 catch
                 {
@@ -413,8 +413,8 @@ namespace GarbyAndTidy
             else
             {
                 await CacheTicketCommentsAsync(hc, creds, id);
-                var tks = await bc.GetObject<List<TicketCommentViewModel>>("my_ticket_" + id + "_comments").ToTask();
-                return tks.Count > 0;
+                var comments = await bc.GetObject<List<TicketCommentViewModel>>("my_ticket_" + id + "_comments").ToTask();
+                return comments.Count > 0;
             }
         }
 
@@ -539,9 +539,9 @@ namespace GarbyAndTidy
                 var resp = await hc.GetStringAsync(URL + "/api/Ticket/GetCommentImage/" + id);
                 // The raw base64 string from the server is cached before it is decoded.
                 await bc.InsertObject("comment_image_" + id, resp).ToTask();
-                var tks = Convert.FromBase64String(resp);
+                var image = Convert.FromBase64String(resp);
                 await bc.Flush().ToTask();
-                return tks;
+                return image;
             }
             catch
             {
@@ -569,9 +569,9 @@ namespace GarbyAndTidy
                 // cached separately.
                 var resp = await hc.GetStringAsync($"{URL}/api/Ticket/GetTicketImage/{id}?index={index}");
                 await bc.InsertObject($"ticket_image_{id}_{index}", resp).ToTask();
-                var tks = Convert.FromBase64String(resp);
+                var image = Convert.FromBase64String(resp);
                 await bc.Flush().ToTask();
-                return tks;
+                return image;
             }
             catch
             {

@@ -101,13 +101,13 @@ namespace GarbyAndTidy
     public class CommentAdapter : RecyclerView.Adapter
     {
         private Activity _ctx;
-        private List<TicketCommentViewModel> _strs;
+        private List<TicketCommentViewModel> _comments;
         private ServiceAuthModel _authDetails;
 
-        public CommentAdapter(Activity ctx, List<TicketCommentViewModel> strs, ServiceAuthModel authDetails)
+        public CommentAdapter(Activity ctx, List<TicketCommentViewModel> comments, ServiceAuthModel authDetails)
         {
             _ctx = ctx;
-            _strs = strs;
+            _comments = comments;
             _authDetails = authDetails;
         }
 
@@ -120,12 +120,12 @@ namespace GarbyAndTidy
         public override void OnBindViewHolder(RecyclerView.ViewHolder holder, int position)
         {
             CommentHolder h = (CommentHolder)holder;
-            h.BindData(_strs[position]);
+            h.BindData(_comments[position]);
         }
 
         public override int ItemCount
         {
-            get { return _strs.Count; }
+            get { return _comments.Count; }
         }
 
     }
