@@ -50,7 +50,7 @@ namespace GarbyAndTidy
         /// <summary>
         /// True while the submit error dialog is open, so it can be shown again after recreation.
         /// </summary>
-        private bool _errors2;
+        private bool _submitErrorShown;
         private int _width;
         private int _height;
         private int _msgHeight;
@@ -71,15 +71,14 @@ namespace GarbyAndTidy
         }
         public void OnClick(object sender, EventArgs e)
         {
-            View v = (View)sender;
         }
         void DismissErrors(object o, DialogClickEventArgs e)
         {
             _errors = null;
         }
-        void DismissErrors2(object o, DialogClickEventArgs e)
+        void DismissSubmitError(object o, DialogClickEventArgs e)
         {
-            _errors2 = false;
+            _submitErrorShown = false;
         }
         void SetButtonEnabled(Button btn, bool f)
         {
@@ -117,13 +116,13 @@ namespace GarbyAndTidy
         {
             var prefs = GetSharedPreferences("garbyprefs", FileCreationMode.Private);
             bool um = prefs.GetBoolean("use_maltese", false);
-            _errors2 = true;
+            _submitErrorShown = true;
             if (AjaxUtil.IsConnectionError)
             {
                 new AlertDialog.Builder(this)
                     .SetMessage(GetString(um ? Resource.String.connection_error_msg_mt : Resource.String.connection_error_msg))
                     .SetTitle(GetString(um ? Resource.String.error_title_mt : Resource.String.error_title))
-                    .SetPositiveButton("OK", DismissErrors2)
+                    .SetPositiveButton("OK", DismissSubmitError)
                     .SetCancelable(false)
                     .Show();
             }
@@ -132,7 +131,7 @@ namespace GarbyAndTidy
                 new AlertDialog.Builder(this)
                     .SetMessage(GetString(um ? Resource.String.submit_error_msg_mt : Resource.String.submit_error_msg))
                     .SetTitle(GetString(um ? Resource.String.submit_error_title_mt : Resource.String.submit_error_title))
-                    .SetPositiveButton("OK", DismissErrors2)
+                    .SetPositiveButton("OK", DismissSubmitError)
                     .SetCancelable(false)
                     .Show();
             }
@@ -657,26 +656,26 @@ namespace GarbyAndTidy
             // three most recent comments is a system comment. With fewer than three comments only
             // the closed check applies.
             var last3comms = _comments.OrderByDescending(t => t.UpdateTime).Take(3).ToArray();
-            var aa = _case.Status != "closed";
+            var canPost = _case.Status != "closed";
             if (last3comms.Length == 3)
             {
-                aa = aa && !last3comms.All(t => !t.IsSystemComment);
+                canPost = canPost && !last3comms.All(t => !t.IsSystemComment);
             }
             var msgBox = FindViewById<View>(Resource.Id.msgBox);
-            var foBox = FindViewById<View>(Resource.Id.feedbackBox);
-            var csBox = FindViewById<View>(Resource.Id.ticketFinalMsg);
-            var reshow = aa ? ViewStates.Visible : ViewStates.Gone;
+            var feedbackBox = FindViewById<View>(Resource.Id.feedbackBox);
+            var finalMsgBox = FindViewById<View>(Resource.Id.ticketFinalMsg);
+            var msgBoxVisibility = canPost ? ViewStates.Visible : ViewStates.Gone;
             // The final message is shown only when posting is blocked but the case is still open,
             // so a closed case shows neither the message box nor this text.
-            var reshow2 = (!aa && _case.Status != "closed") ? ViewStates.Visible : ViewStates.Gone;
-            var reshow3 = _canFeedback ? ViewStates.Visible : ViewStates.Gone;
+            var finalMsgVisibility = (!canPost && _case.Status != "closed") ? ViewStates.Visible : ViewStates.Gone;
+            var feedbackVisibility = _canFeedback ? ViewStates.Visible : ViewStates.Gone;
             // Visibility is set and the height recomputed only on an actual change, and true is
             // returned so callers can skip their own height fix.
-            if ((reshow != msgBox.Visibility) || (reshow2 != csBox.Visibility) || (reshow3 != foBox.Visibility))
+            if ((msgBoxVisibility != msgBox.Visibility) || (finalMsgVisibility != finalMsgBox.Visibility) || (feedbackVisibility != feedbackBox.Visibility))
             {
-                msgBox.Visibility = reshow;
-                foBox.Visibility = reshow3;
-                csBox.Visibility = reshow2;
+                msgBox.Visibility = msgBoxVisibility;
+                feedbackBox.Visibility = feedbackVisibility;
+                finalMsgBox.Visibility = finalMsgVisibility;
                 // The short delay lets the new visibility go through a layout pass before
                 // FixListHeight reads the view heights; measuring straight away would read the old
                 // sizes.
@@ -971,8 +970,8 @@ namespace GarbyAndTidy
                     .SetCancelable(false)
                     .Show();
             }
-            _errors2 = savedInstanceState.GetBoolean("case_errors2", false);
-            if (_errors2)
+            _submitErrorShown = savedInstanceState.GetBoolean("case_errors2", false);
+            if (_submitErrorShown)
             {
                 SubmitError();
             }
@@ -990,7 +989,7 @@ namespace GarbyAndTidy
             outState.PutBoolean("case_canFeedback", _canFeedback);
             outState.PutString("case_cameraPath", _cameraPath);
             outState.PutString("case_errors", _errors);
-            outState.PutBoolean("case_errors2", _errors2);
+            outState.PutBoolean("case_errors2", _submitErrorShown);
             outState.PutInt("case_rating", _rating);
         }
     }

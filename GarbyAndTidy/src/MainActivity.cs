@@ -81,10 +81,10 @@ public class MainActivity : AppCompatActivity
 
     void OnCase(object? sender, AdapterView.ItemClickEventArgs e)
     {
-        var itt = new Intent(this, typeof(CaseActivity));
-        itt.PutExtra("case_case", JsonConvert.SerializeObject(_cases[e.Position]));
-        itt.PutExtra("case_authDetails", JsonConvert.SerializeObject(_authDetails));
-        StartActivity(itt);
+        var intent = new Intent(this, typeof(CaseActivity));
+        intent.PutExtra("case_case", JsonConvert.SerializeObject(_cases[e.Position]));
+        intent.PutExtra("case_authDetails", JsonConvert.SerializeObject(_authDetails));
+        StartActivity(intent);
     }
 
     void OnReport(object? sender, EventArgs e)
@@ -96,12 +96,12 @@ public class MainActivity : AppCompatActivity
             latitude = location.Latitude;
             longitude = location.Longitude;
         }
-        var itt = new Intent(this, typeof(UpkeepActivity));
-        itt.PutExtra("upkeep_latitude", latitude);
-        itt.PutExtra("upkeep_longitude", longitude);
-        itt.PutExtra("upkeep_authDetails", JsonConvert.SerializeObject(_authDetails));
-        itt.PutExtra("upkeep_regions", (string?)null);
-        StartActivityForResult(itt, 5);
+        var intent = new Intent(this, typeof(UpkeepActivity));
+        intent.PutExtra("upkeep_latitude", latitude);
+        intent.PutExtra("upkeep_longitude", longitude);
+        intent.PutExtra("upkeep_authDetails", JsonConvert.SerializeObject(_authDetails));
+        intent.PutExtra("upkeep_regions", (string?)null);
+        StartActivityForResult(intent, 5);
     }
 
     protected override async void OnActivityResult(int requestCode, Result resultCode, Intent data)

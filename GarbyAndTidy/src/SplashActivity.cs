@@ -47,14 +47,14 @@ namespace GarbyAndTidy
             {
                 // Get the FCM token
                 Android.Gms.Tasks.Task task = FirebaseMessaging.Instance.GetToken();
-                Java.Lang.String majToken = await task.AsAsync<Java.Lang.String>();
+                Java.Lang.String javaToken = await task.AsAsync<Java.Lang.String>();
                 // A null token result would throw here before the empty check.
-                string token = majToken.ToString();
+                string token = javaToken.ToString();
 
                 if (!string.IsNullOrEmpty(token))
                 {
-                    ServiceAuthModel modeli = await StorageUtil.GetCredentialsAsync();
-                    bool isTokenSent = await AjaxUtil.UpdateMessagingToken(new HttpClient(new HttpClientHandler() { UseCookies = true, }), modeli, token);
+                    ServiceAuthModel credentials = await StorageUtil.GetCredentialsAsync();
+                    bool isTokenSent = await AjaxUtil.UpdateMessagingToken(new HttpClient(new HttpClientHandler() { UseCookies = true, }), credentials, token);
                     await StorageUtil.StoreTokenSentAsync(isTokenSent);
                 }
             }

@@ -23,14 +23,14 @@ public class SyncService : FirebaseMessagingService
         await StorageUtil.StoreTokenSentAsync(success);
     }
 
-    public override void HandleIntent(Intent itt)
+    public override void HandleIntent(Intent intent)
     {
         // Data messages with an "action" extra are turned into queued sync work before the base
         // class handles the intent as usual.
-        if (itt.Action == "com.google.android.c2dm.intent.RECEIVE" 
-            && itt.Extras is not null)
+        if (intent.Action == "com.google.android.c2dm.intent.RECEIVE" 
+            && intent.Extras is not null)
         {
-            var action = itt.GetStringExtra("action") ?? string.Empty;
+            var action = intent.GetStringExtra("action") ?? string.Empty;
             if (action == "sync-all")
             {
                 var wm = WorkManager.GetInstance(this);
@@ -51,7 +51,7 @@ public class SyncService : FirebaseMessagingService
             else if (action == "sync-one")
             {
                 // A missing id becomes an empty string, which is still queued.
-                var id = itt.GetStringExtra("id") ?? string.Empty;
+                var id = intent.GetStringExtra("id") ?? string.Empty;
 
                 var wm = WorkManager.GetInstance(this);
 #pragma warning disable CA2252 // This API requires opting into preview features
@@ -69,6 +69,6 @@ public class SyncService : FirebaseMessagingService
 #pragma warning restore CA2252 // This API requires opting into preview features
             }
         }
-        base.HandleIntent(itt);
+        base.HandleIntent(intent);
     }
 }

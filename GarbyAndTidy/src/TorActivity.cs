@@ -43,14 +43,14 @@ public class TorActivity : AppCompatActivity
         {
             FindViewById<TextView>(Resource.Id.topBarTitle).SetText(Resource.String.torAgenda_mt);
 
-            var asmEx = Assembly.GetExecutingAssembly();
-            using var sr = new StreamReader(asmEx.GetManifestResourceStream("GarbyAndTidy.tor_mt.html"));
+            var assembly = Assembly.GetExecutingAssembly();
+            using var sr = new StreamReader(assembly.GetManifestResourceStream("GarbyAndTidy.tor_mt.html"));
             content = sr.ReadToEnd();
         }
         else
         {
-            var asmEx = Assembly.GetExecutingAssembly();
-            using var sr = new StreamReader(asmEx.GetManifestResourceStream("GarbyAndTidy.tor.html"));
+            var assembly = Assembly.GetExecutingAssembly();
+            using var sr = new StreamReader(assembly.GetManifestResourceStream("GarbyAndTidy.tor.html"));
             content = sr.ReadToEnd();
         }
         // The HTML is passed as base64 so LoadData does not misread characters such as '#' or '%'

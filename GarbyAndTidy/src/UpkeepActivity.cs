@@ -60,15 +60,15 @@ public class UpkeepActivity : AndroidX.AppCompat.App.AppCompatActivity
 
         var b = (View)sender;
 
-        var itt = new Intent(this, typeof(LocationActivity));
-        itt.PutExtra("location_latitude", _latitude);
-        itt.PutExtra("location_longitude", _longitude);
-        itt.PutExtra("location_category", GetString(_catMap[b.Id]));
-        itt.PutExtra("location_authDetails", JsonConvert.SerializeObject(_authDetails));
-        itt.PutExtra("location_regions", JsonConvert.SerializeObject(_regions));
+        var intent = new Intent(this, typeof(LocationActivity));
+        intent.PutExtra("location_latitude", _latitude);
+        intent.PutExtra("location_longitude", _longitude);
+        intent.PutExtra("location_category", GetString(_catMap[b.Id]));
+        intent.PutExtra("location_authDetails", JsonConvert.SerializeObject(_authDetails));
+        intent.PutExtra("location_regions", JsonConvert.SerializeObject(_regions));
 
         // Request code 6 is matched in OnActivityResult to pick out this child's reply.
-        StartActivityForResult(itt, 6);
+        StartActivityForResult(intent, 6);
     }
 
     protected override void OnActivityResult(int requestCode, Android.App.Result resultCode, Intent data)
